@@ -1,0 +1,4 @@
+namespace Brironix.ERPAnalyser.Core
+{
+    public enum LoggingEventType { Debug, Information, Warning, Error, Fatal };
+}
