@@ -257,11 +257,11 @@ namespace Brironix.ERPAnalyser.Core
         {
             arg = String.Format("-{0} ", arg);
             var iArg = arguments.IndexOf(arg);
-            if (iArg > -1 && iArg + 4 < arguments.Length)
+            if (iArg > -1 && iArg + arg.Length + 1 < arguments.Length)
             {
-                if (arguments[iArg + 3] == '"')
+                if (arguments[iArg + arg.Length] == '"')
                 {
-                    iArg = iArg + 4;
+                    iArg = iArg + arg.Length + 1;
                     var endQuote = arguments.IndexOf('"', iArg);
                     if (endQuote > -1)
                     {
