@@ -1,0 +1,1 @@
+SELECT PartNum, Description, UnitPrice FROM Part ORDER BY PartNum;
