@@ -96,7 +96,10 @@ namespace Brironix.ERPAnalyser.Core
                     // serial pass, and ProbeCompleted is not raised yet.
                     if (ShouldRetrySynchronouslyAfter(probe.CaughtException))
                     {
-                        probesToRetry.Add(probe);
+                        lock (probesToRetry)
+                        {
+                            probesToRetry.Add(probe);
+                        }
                     }
                     else
                     {
