@@ -1,7 +1,7 @@
 /*
  * Queues formatted log lines and appends them to one file in batches from a background task, so
  * Add itself does no file I/O. Add formats and enqueues a line, then starts the writer task if
- * none exists, or chains a new run onto a finished one. Write drains the queue in windows of
+ * none exists, or chains a new run onto the last one. Write drains the queue in windows of
  * roughly 200 ms. Dispose asks it to stop after the current batch and waits briefly.
  */
 using System;
@@ -56,15 +56,18 @@ namespace Brironix.ERPAnalyser.Core
 
             _linesQueue.Add(line);
 
-            if (_task == null)
+            lock (_linesQueue)
             {
-                _task = Task.Factory.StartNew(a => Write(), TaskCreationOptions.LongRunning);
-            }
-            else if (_task.IsCompleted)
-            {
-                // A finished task is replaced by a continuation rather than restarted, since a
-                // completed Task cannot run again.
-                _task = _task.ContinueWith(a => Write());
+                if (_task == null)
+                {
+                    _task = Task.Factory.StartNew(a => Write(), TaskCreationOptions.LongRunning);
+                }
+                else
+                {
+                    // Chained even while a run is still going, since that run may already have
+                    // seen an empty queue; a run that finds the queue empty ends at once.
+                    _task = _task.ContinueWith(a => Write());
+                }
             }
         }
 
@@ -116,7 +119,7 @@ namespace Brironix.ERPAnalyser.Core
         public void Dispose()
         {
             _disposing = true;
-            if (_task != null && _task.Status == TaskStatus.Running)
+            if (_task != null && !_task.IsCompleted)
             {
                 _task.Wait(2000);
             }
