@@ -30,8 +30,15 @@ namespace Brironix.ERPAnalyser.Core
             // file, so this line can land ahead of entries still queued.
             var copyLocation = Settings.Current.LogFileWriter.FileName;
             message =
-                $"[{DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss")}] [Information] {message}{Environment.NewLine}";
-            File.AppendAllText(copyLocation, message);
+                $"[{DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss")}] [Information] {message}{exception}{Environment.NewLine}";
+            try
+            {
+                File.AppendAllText(copyLocation, message);
+            }
+            catch (IOException ioException)
+            {
+                TelemetryService.TrackHandledException(ioException);
+            }
         }
 
         public static void Log(this ILogger logger, Exception exception)
