@@ -34,7 +34,7 @@ namespace Brironix.ERPAnalyser.Core.Tests
             var failure = Assert.Single(loader.GetExceptions());
             Assert.Equal("FaultingProbe", failure.Key);
             Assert.Equal("FaultingProbe failed", failure.Value.Message);
-            Assert.Contains("GoodProbe ran", logger.Messages);
+            Assert.Contains("SELECT 'GoodProbe';", logger.Messages);
             Assert.Contains("Re-running 1 probes that failed due to resource limits", logger.Messages);
             Assert.Contains("ResourceLimitedProbe ran at attempt 2", logger.Messages);
         }

@@ -1,8 +1,10 @@
 /*
  * Plug-ins that the loader tests find in Probes/ and PostProcessors/: one that succeeds, one that
- * fails, and a probe that fails on the resource limit at its first attempt only.
+ * fails, and a probe that fails on the resource limit at its first attempt only. Each probe
+ * extracts the embedded script at its start, and the good one reads it.
  */
 using System;
+using System.IO;
 using Brironix.ERPAnalyser.Core;
 using Brironix.ERPAnalyser.Schema;
 
@@ -14,7 +16,7 @@ namespace TestPlugins
 
         protected override void RunInternal(ReportAnalysis reportAnalysis)
         {
-            Logger.Log("GoodProbe ran");
+            Logger.Log(File.ReadAllText(Path.Combine(Settings.Current.BackupScriptsDirectory, "Good.sql")).Trim());
         }
     }
 
