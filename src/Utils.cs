@@ -169,15 +169,13 @@ namespace Brironix.ERPAnalyser.Core
                 // Probes of one assembly run in parallel and each extracts the same files, so a file
                 // that already holds the resource is left alone for a probe that may be reading it.
                 var contents = new BinaryReader(stream).ReadBytes((int)stream.Length);
-                stream.Position = 0;
                 lock (_extractLock)
                 {
                     if (File.Exists(filePath) && File.ReadAllBytes(filePath).SequenceEqual(contents))
                         return;
                     using (FileStream fileStream = new FileStream(filePath, FileMode.Create))
                     {
-                        for (int i = 0; i < stream.Length; i++)
-                            fileStream.WriteByte((byte)stream.ReadByte());
+                        fileStream.Write(contents, 0, contents.Length);
                         fileStream.Close();
                     }
                 }
