@@ -248,7 +248,7 @@ namespace Brironix.ERPAnalyser.Core
         /// <summary>
         /// Returns the wrapped environment's SSRSUrl value under this name.
         /// </summary>
-        public string SSRLBaseUrl
+        public string SSRSBaseUrl
         {
             get
             {

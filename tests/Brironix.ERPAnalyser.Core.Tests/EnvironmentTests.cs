@@ -20,7 +20,7 @@ namespace Brironix.ERPAnalyser.Core.Tests
             Assert.True(environment.IsUnicode);
             Assert.Equal("10.2.300", environment.Version);
             Assert.Equal("ERP10", environment.DatabaseName);
-            Assert.Equal("http://reports", environment.SSRLBaseUrl);
+            Assert.Equal("http://reports", environment.SSRSBaseUrl);
             Assert.Throws<InvalidOperationException>(() => environment.ProPath);
         }
 
