@@ -28,12 +28,12 @@ namespace Brironix.ERPAnalyser.Core
             }
             // Bypasses the logger and the writer's queue and appends synchronously to the same
             // file, so this line can land ahead of entries still queued.
-            var copyLocation = Settings.Current.LogFileWriter.FileName;
+            var logFileName = Settings.Current.LogFileWriter.FileName;
             message =
                 $"[{DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss")}] [Information] {message}{exception}{Environment.NewLine}";
             try
             {
-                File.AppendAllText(copyLocation, message);
+                File.AppendAllText(logFileName, message);
             }
             catch (IOException ioException)
             {
