@@ -222,8 +222,7 @@ namespace Brironix.ERPAnalyser.Core
             {
                 if (value.GetType() == typeof(T) || value.GetType().BaseType == typeof(T))
                 {
-                    T found1 = (T)value;
-                    found.Add(found1);
+                    found.Add((T)value);
                 }
 
                 foreach (var prop in value.GetType().GetProperties(BindingFlags.GetProperty | BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic))
