@@ -321,7 +321,7 @@ namespace Brironix.ERPAnalyser.Core
             }
             catch (Exception ex)
             {
-                if (ex is SqlException && (ex as SqlException).Message.IndexOf("timeout expired", StringComparison.InvariantCultureIgnoreCase) > -1)
+                if (ex is SqlException && ex.Message.IndexOf("timeout expired", StringComparison.InvariantCultureIgnoreCase) > -1)
                     throw new Exception(String.Format("Executing SQL Script \"{0}\" timed out. Default time out was set to {1} seconds.", scriptName, 600), ex);
                 else
                     throw new Exception(String.Format("Error executing SQL Script \"{0}\"", scriptName), ex);
@@ -361,7 +361,7 @@ namespace Brironix.ERPAnalyser.Core
             }
             catch(Exception ex)
             {
-                if (ex is SqlException && (ex as SqlException).Message.IndexOf("timeout expired", StringComparison.InvariantCultureIgnoreCase) > -1)
+                if (ex is SqlException && ex.Message.IndexOf("timeout expired", StringComparison.InvariantCultureIgnoreCase) > -1)
                     throw new Exception(String.Format("Executing SQL Script \"{0}\" timed out. Default time out was set to {1} seconds.", scriptName, 600), ex);
                 else
                     throw new Exception(String.Format("Error executing SQL Script \"{0}\"", scriptName), ex);
