@@ -404,9 +404,9 @@ namespace Brironix.ERPAnalyser.Core
         {
             var context = new StreamingContext(StreamingContextStates.CrossAppDomain);
             var info = new SerializationInfo(typeof(Exception), new FormatterConverter());
-            var mgr = typeof(Exception).GetConstructor(BindingFlags.NonPublic | BindingFlags.Instance, null, new Type[] { typeof(SerializationInfo), typeof(StreamingContext) }, null);
+            var constructor = typeof(Exception).GetConstructor(BindingFlags.NonPublic | BindingFlags.Instance, null, new Type[] { typeof(SerializationInfo), typeof(StreamingContext) }, null);
             e.GetObjectData(info, context);
-            mgr.Invoke(e, new object[] { info, context });
+            constructor.Invoke(e, new object[] { info, context });
         }
 
         public static string MakeValidFileName(string fileName)
